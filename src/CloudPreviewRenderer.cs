@@ -29,6 +29,18 @@ public static class CloudPreviewRenderer
         preview.transform.SetPositionAndRotation(position, Quaternion.identity);
     }
 
+    /// <summary>
+    /// A ground preview that the caller keeps, moves and destroys itself; null when the fungus or its
+    /// prefab is missing.
+    /// </summary>
+    public static GameObject CreateGroundPreview(CloudFungus fungus)
+    {
+        if (fungus == null) return null;
+        var preview = CreateCloudPreview(fungus.instantiateOnBreak);
+        if (preview != null) ApplyTransparency(preview);
+        return preview;
+    }
+
     public static void ClearGroundPreview(CloudFungus fungus)
     {
         if (fungus == null) return;
