@@ -22,7 +22,7 @@ namespace CloudFungusPrediction
             if (__instance == null || ___item == null) return;
             // Only an item lying free, owned by this client and thrown by someone gets a preview
             // at its current position.
-            if (___item.itemState != ItemState.Free || !___item.photonView.IsMine || _lastThrownCharacterField?.GetValue(___item) == null)
+            if (___item.itemState != ItemState.Ground || !___item.photonView.IsMine || _lastThrownCharacterField?.GetValue(___item) == null)
             {
                 CloudPreviewRenderer.ClearGroundPreview(__instance);
                 return;
