@@ -171,6 +171,7 @@ namespace CloudFungusPrediction
             CloudFungusPredictionPatch.Dispose();
             BounceFungusPreviewPatch.Dispose();
             WarpFungusPreviewPatch.Dispose();
+            PhysicsGhostPreview.Dispose();
             WarpGhostPreview.Dispose();
             WarpFungusPreviewRenderer.Dispose();
         }
