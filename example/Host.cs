@@ -22,6 +22,7 @@ public sealed class Host : IDisposable
     public readonly Character Character;
     public readonly CharacterItems Hands;
     public readonly Item Item;
+    private readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
 
     public static void LoadPlugin()
     {
@@ -103,6 +104,12 @@ public sealed class Host : IDisposable
         return prefab;
     }
 
+    public void Key(KeyCode key, bool held)
+    {
+        Input.SetKey(key, held);
+        if (held) _held.Add(key);
+    }
+
     public void Run(float seconds)
     {
         for (int frames = (int)Math.Round(seconds / FrameTime); frames > 0; frames--) Engine.Step(FrameTime);
@@ -128,9 +135,11 @@ public sealed class Host : IDisposable
             : burst != null ? $"item: burst at {burst.transform.position:F2}" : "item: gone");
     }
 
-    // Picks the item up and lets one frame run, so the mod clears its previews, then clears the scene.
+    // Lets go of the keys, picks the item up and lets one frame run, so the mod clears its previews,
+    // then clears the scene.
     public void Dispose()
     {
+        foreach (var key in _held) Input.SetKey(key, false);
         Character.input.dropIsPressed = false;
         Character.data.currentItem = null;
         if (Item != null) Item.itemState = ItemState.Held;

@@ -21,7 +21,7 @@ host.Run(charge);
 host.Print($"charging for {charge} s");
 if (key != null)
 {
-    Input.SetKey(key.Value, true);
+    host.Key(key.Value, true);
     host.Run(Host.FrameTime);
 }
 host.Character.input.dropIsPressed = false;
@@ -29,7 +29,7 @@ host.Run(2f);
 host.Print("2 s after the throw");
 if (key != null)
 {
-    Input.SetKey(key.Value, false);
+    host.Key(key.Value, false);
     host.Run(Host.FrameTime);
 }
 host.Run(3f);
