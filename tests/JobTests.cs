@@ -87,7 +87,7 @@ public class JobTests
         Assert.Equal(0f, pad.position.y, 3);
         Mod.Near(Vector3.up, pad.rotation * Vector3.up, 1e-3f);
         Mod.Throw(host);
-        while (host.Item.transform.position.y > 0.2f) host.Run(Host.FrameTime);
+        for (int frames = 0; frames < 120 && host.Item.transform.position.y > 0.2f; frames++) host.Run(Host.FrameTime);
         Vector3 landed = host.Item.transform.position;
         Mod.Near(pad.position, new Vector3(landed.x, 0f, landed.z), 0.4f);
     }
