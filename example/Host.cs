@@ -41,9 +41,9 @@ public sealed class Host : IDisposable
         Hands = Body.AddComponent<CharacterItems>();
         Hands.minThrowForce = 10f;
         Hands.maxThrowForce = 30f;
-        Body.AddComponent<Player>().character = Character;
+        Player.localPlayer = Body.AddComponent<Player>();
+        Player.localPlayer.character = Character;
         Character.localCharacter = Character;
-        Player.localPlayer = Body.GetComponent<Player>();
         Character.data.lookValues = new Vector2(0f, pitch);
         Item = Object.Instantiate(Resources.Load<GameObject>("0_Items/" + ItemNames[item])).GetComponent<Item>();
         Item.transform.position = new Vector3(0f, 1.5f, 0f);
