@@ -5,7 +5,7 @@ using UnityEngine;
 namespace CloudFungusPrediction
 {
     /// <summary>
-    /// Hook CloudFungus.Update(): 物品被本地玩家抛出后处于 Free 状态时，
+    /// Hook CloudFungus.Update(): 物品被本地玩家抛出后处于 Ground 状态时，
     /// 每frame在当前位置更新预览，否则清除预览。
     /// </summary>
     [HarmonyPatch(typeof(CloudFungus), "Update")]
@@ -16,7 +16,7 @@ namespace CloudFungusPrediction
         /// </summary>
         private static readonly FieldInfo _lastThrownCharacterField = typeof(Item).GetField("lastThrownCharacter", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        public static void Postfix(CloudFungus __instance, Item ___item)
+        public static void Prefix(CloudFungus __instance, Item ___item)
         {
             if (Plugin.EnableGroundPreview == null || !Plugin.EnableGroundPreview.Value) return;
             if (__instance == null || ___item == null) return;

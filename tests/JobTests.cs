@@ -112,13 +112,14 @@ public class JobTests
     }
 
     [Fact]
-    public void ABurstIsLoggedWithItsRealPosition()
+    public void ABurstIsLoggedWithItsRealPositionAndLeavesNoPreview()
     {
         using var host = Mod.Scene("cloud");
         Mod.Charge(host, 0.5f);
         Mod.Throw(host);
         Vector3 burst = Mod.Burst(host);
         Assert.Contains($"[CFDebug] 实际破裂: pos={burst:F3}", Mod.Log.ToString());
+        Assert.Empty(Mod.Shown("CloudFungusPrediction"));
     }
 
     [Fact]

@@ -16,7 +16,6 @@ static class Mod
 {
     public static readonly StringWriter Log = new StringWriter();
     private static readonly List<Action> Restore = new List<Action>();
-    private static GameObject[] _before = new GameObject[0];
 
     static Mod()
     {
@@ -32,7 +31,6 @@ static class Mod
         Restore.Clear();
         Log.GetStringBuilder().Clear();
         Host.LoadPlugin();
-        _before = Children().Where(go => go.activeSelf).ToArray();
         return new Host(item, pitch);
     }
 
@@ -65,15 +63,12 @@ static class Mod
         host.Run(Host.FrameTime);
     }
 
-    // The active objects of that name under the mod's preview root, but for those that stood there
-    // before the test (a burst leaves its ground preview behind: see the README).
-    public static GameObject[] Shown(string name) =>
-        Children().Where(go => go.activeSelf && go.name == name && !_before.Contains(go)).ToArray();
-
-    private static GameObject[] Children()
+    // The active objects of that name under the mod's preview root.
+    public static GameObject[] Shown(string name)
     {
         Transform root = CloudPreviewRoot.Root;
-        return Enumerable.Range(0, root.childCount).Select(i => root.GetChild(i).gameObject).ToArray();
+        return Enumerable.Range(0, root.childCount).Select(i => root.GetChild(i).gameObject)
+            .Where(go => go.activeSelf && go.name == name).ToArray();
     }
 
     public static GameObject One(string name) => Assert.Single(Shown(name));
