@@ -47,6 +47,7 @@ public class JobTests
         host.Key(KeyCode.Mouse1, true);
         host.Run(1f);
         Mod.Near(instant, Mod.One("CloudFungusGhostPrediction").transform.position, 0.25f);
+        Assert.Equal(0.85f, Mod.One("CloudFungusPhysicsGhost").GetComponent<Renderer>().sharedMaterial.color.a, 3);
         Assert.Empty(Mod.Shown("CloudFungusPrediction"));
         host.Key(KeyCode.Mouse1, false);
         host.Run(Host.FrameTime);
