@@ -115,14 +115,16 @@ public sealed class Host : IDisposable
         for (int frames = (int)Math.Round(seconds / FrameTime); frames > 0; frames--) Engine.Step(FrameTime);
     }
 
-    // A line per object under the mod's preview root, then where the item is or where it burst.
+    // A line per object under the mod's preview root, then where the item is or where it burst. The
+    // root is looked up by its name, as CloudPreviewRoot.Root would make it again.
     public void Print(string when)
     {
         Console.WriteLine($"--- {when}");
-        Transform root = CloudPreviewRoot.Root;
-        for (int i = 0; i < root.childCount; i++)
+        GameObject root = GameObject.Find("CloudFungusPrediction.PreviewRoot");
+        if (root == null) Console.WriteLine("preview root: none");
+        for (int i = 0; root != null && i < root.transform.childCount; i++)
         {
-            GameObject shown = root.GetChild(i).gameObject;
+            GameObject shown = root.transform.GetChild(i).gameObject;
             var renderers = shown.GetComponentsInChildren<Renderer>(true);
             string alpha = renderers.Length > 0 ? renderers[0].sharedMaterial.color.a.ToString("F2") : "-";
             string line = $"{shown.name} active={shown.activeSelf} pos={shown.transform.position:F2} alpha={alpha}";

@@ -1,6 +1,6 @@
 // The start: dotnet run --project example -- ITEM [PITCH] [CHARGE] [KEY]
 // Holds drop for CHARGE seconds, presses KEY (the preview key) if given, throws, lets KEY go and
-// prints what the mod shows along the way, at 60 frames a second.
+// prints what the mod shows along the way, at 60 frames a second; then the game quits.
 using System;
 using System.Globalization;
 using UnityEngine;
@@ -15,7 +15,7 @@ float charge = args.Length > 2 ? float.Parse(args[2], CultureInfo.InvariantCultu
 KeyCode? key = args.Length > 3 ? Enum.Parse<KeyCode>(args[3]) : null;
 
 Host.LoadPlugin();
-using var host = new Host(args[0], pitch);
+var host = new Host(args[0], pitch);
 host.Character.input.dropIsPressed = true;
 host.Run(charge);
 host.Print($"charging for {charge} s");
@@ -34,4 +34,8 @@ if (key != null)
 }
 host.Run(3f);
 host.Print("3 s later");
+// The game quits: the scene goes, then the loader's object with the plug-in, and no frame runs after.
+host.Dispose();
+UnityEngine.Object.DestroyImmediate(CloudFungusPrediction.Plugin.Instance.gameObject);
+host.Print("after the plug-in has unloaded");
 return 0;
