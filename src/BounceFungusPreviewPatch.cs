@@ -137,8 +137,11 @@ namespace CloudFungusPrediction
                     if (travel.sqrMagnitude <= 1e-8f) continue;
 
                     // 速度低于minBreakVelocity的碰撞不算弹射
-                    if (Physics.Raycast(prevPos, travel.normalized, out RaycastHit hit, travel.magnitude + 0.05f, mask) && initialVel.magnitude >= minBreakVel)
+                    if (Physics.Raycast(prevPos, travel.normalized, out RaycastHit hit, travel.magnitude + 0.05f, mask))
                     {
+                        // The item stops unbroken on a surface it meets too slowly, so nothing
+                        // further along the path is reached.
+                        if (initialVel.magnitude < minBreakVel) return false;
                         impactPoint = hit.point;
                         impactNormal = hit.normal;
                         return true;

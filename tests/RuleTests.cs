@@ -57,9 +57,14 @@ public class RuleTests
     public void BounceHitsSlowerThanMinBreakVelocityDoNotCount()
     {
         using var host = Mod.Scene("bounce");
-        host.Item.GetComponent<ShelfShroom>().minBreakVelocity = 100f;
+        // A second floor far below, which the throw would reach fast enough if it went through the ground.
+        GameObject below = Object.Instantiate(host.Ground);
+        below.transform.position = new Vector3(0f, -30.5f, 0f);
+        host.Item.GetComponent<ShelfShroom>().minBreakVelocity = 15f;
         Mod.Charge(host, 0.5f);
-        Assert.Empty(Mod.Shown("BounceFungusPreview"));
+        var shown = Mod.Shown("BounceFungusPreview");
+        Object.DestroyImmediate(below);
+        Assert.Empty(shown);
     }
 
     [Fact]
