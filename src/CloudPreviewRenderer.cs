@@ -124,7 +124,7 @@ public static class CloudPreviewRenderer
         Quaternion rotation;
         // Aligns the pad's up axis with the surface normal.
         if (shelfShroom.stickToNormal)
-            rotation = Quaternion.LookRotation(Vector3.forward, normal);
+            rotation = Quaternion.FromToRotation(Vector3.up, normal);
         else
             rotation = Quaternion.Euler(0f, _randomYRotation, 0f);
 
