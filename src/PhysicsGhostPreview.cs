@@ -31,8 +31,8 @@ namespace CloudFungusPrediction
         /// </summary>
         private const float RestHoldTime = 0.3f;
         /// <summary>
-        /// Cap on LineRenderer positions. Once it is reached, later points are dropped, including
-        /// the finish point.
+        /// Cap on LineRenderer positions. Once it is reached, every second point is dropped to make
+        /// room, so the trail still reaches the finish point.
         /// </summary>
         private const int MaxTrailPoints = 512;
 
@@ -532,7 +532,8 @@ namespace CloudFungusPrediction
             }
             if (_trailPoints >= MaxTrailPoints)
             {
-                return;
+                for (int i = 1; i < (_trailPoints + 1) / 2; i++) _trail.SetPosition(i, _trail.GetPosition(2 * i));
+                _trailPoints = (_trailPoints + 1) / 2;
             }
             _trail.positionCount = _trailPoints + 1;
             _trail.SetPosition(_trailPoints, pos);

@@ -590,10 +590,12 @@ namespace CloudFungusPrediction
 
         private static void AppendPath(Vector3 pos)
         {
-            // 512 points cover the 8 s cap at 60 fps (480 frames) plus the final position.
+            // 512 points cover the 8 s cap at 60 fps (480 frames) plus the final position. At a
+            // higher frame rate every second point is dropped when the path is full, so it still
+            // reaches the final position.
             if (_path.Count >= MaxPathPoints)
             {
-                return;
+                for (int i = _path.Count - 2; i > 0; i -= 2) _path.RemoveAt(i);
             }
             _path.Add(pos);
         }
