@@ -97,17 +97,16 @@ namespace CloudFungusPrediction
 
             // Example: a charge force of 20 with throwForceMultiplier 1 gives a launch speed of 10
             // along the look direction, plus the item's current velocity.
-            Vector3 initVel = lookDir * _lastChargeForce * 0.5f * item.throwForceMultiplier;
-            if (item.rig != null) initVel += item.rig.linearVelocity;
+            Vector3 velocity = lookDir * _lastChargeForce * 0.5f * item.throwForceMultiplier;
+            if (item.rig != null) velocity += item.rig.linearVelocity;
 
             // A launch speed under 0.01 is treated as no throw.
-            if (initVel.sqrMagnitude < 0.0001f) return false;
+            if (velocity.sqrMagnitude < 0.0001f) return false;
 
             LayerMask mask = PredictionLayerMask;
             Vector3 pos = origin;
             float physDt = Time.fixedDeltaTime;
             float frameDt = Time.deltaTime;
-            Vector3 initialVel = initVel;
             Vector3 gravity = Physics.gravity;
             float damping = item.rig != null ? item.rig.linearDamping : 0f;
             float elapsed = 0f;
@@ -127,9 +126,9 @@ namespace CloudFungusPrediction
                     // Velocity gets gravity and damping before position moves, so each step moves
                     // at the updated velocity. Example: damping 0.5 with a step of 0.02 scales
                     // velocity by 1/1.01.
-                    initialVel += gravity * physDt;
-                    initialVel *= 1f / (1f + damping * physDt);
-                    pos += initialVel * physDt;
+                    velocity += gravity * physDt;
+                    velocity *= 1f / (1f + damping * physDt);
+                    pos += velocity * physDt;
                     accumulator -= physDt;
 
                     Vector3 travel = pos - prevPos;
@@ -141,7 +140,7 @@ namespace CloudFungusPrediction
                     {
                         // The item stops unbroken on a surface it meets too slowly, so nothing
                         // further along the path is reached.
-                        if (initialVel.magnitude < minBreakVel) return false;
+                        if (velocity.magnitude < minBreakVel) return false;
                         impactPoint = hit.point;
                         impactNormal = hit.normal;
                         return true;

@@ -181,15 +181,14 @@ namespace CloudFungusPrediction
             float yVelocityNeeded = (float)(_yVelocityNeededField?.GetValue(fungus) ?? -1f);
 
             Vector3 origin = item.transform.position;
-            Vector3 initVel = lookDir * _currentChargeForce * 0.5f * item.throwForceMultiplier;
-            if (item.rig != null) initVel += item.rig.linearVelocity;
-            if (initVel.sqrMagnitude < 0.0001f) return false;
+            Vector3 velocity = lookDir * _currentChargeForce * 0.5f * item.throwForceMultiplier;
+            if (item.rig != null) velocity += item.rig.linearVelocity;
+            if (velocity.sqrMagnitude < 0.0001f) return false;
 
             LayerMask mask = PredictionLayerMask;
             Vector3 pos = origin;
             float physDt = Time.fixedDeltaTime;
             float frameDt = Time.deltaTime;
-            Vector3 initialVel = initVel;
             Vector3 gravity = Physics.gravity;
             float damping = item.rig != null ? item.rig.linearDamping : 0f;
             float elapsed = 0f;
@@ -209,7 +208,7 @@ namespace CloudFungusPrediction
             {
                 Plugin.Log.LogInfo(
                     $"[CFDebug] 预测参数: origin={origin:F3} lookDir={lookDir:F3} chargeForce={_currentChargeForce:F3} throwMult={item.throwForceMultiplier:F3} " +
-                    $"heldVel={item.rig?.linearVelocity:F3} initVel={initVel:F3} damping={damping:F3} breakTime={timeAliveNeeded:F3} breakYVel={yVelocityNeeded:F3} " +
+                    $"heldVel={item.rig?.linearVelocity:F3} initVel={velocity:F3} damping={damping:F3} breakTime={timeAliveNeeded:F3} breakYVel={yVelocityNeeded:F3} " +
                     $"gravity={gravity:F3} physDt={physDt:F4} frameDt={frameDt:F4} " +
                     $"itemBounce={GetItemBounciness(item):F3} itemFriction={GetItemFriction(item):F3} itemRadius={GetItemRadius(item):F3}");
             }
@@ -222,9 +221,9 @@ namespace CloudFungusPrediction
                 while (accumulator >= physDt)
                 {
                     Vector3 prevPos = pos;
-                    initialVel += gravity * physDt;
-                    initialVel *= 1f / (1f + damping * physDt);
-                    pos += initialVel * physDt;
+                    velocity += gravity * physDt;
+                    velocity *= 1f / (1f + damping * physDt);
+                    pos += velocity * physDt;
                     accumulator -= physDt;
 
                     Vector3 travel = pos - prevPos;
@@ -244,21 +243,21 @@ namespace CloudFungusPrediction
                         bool landedOnGround = hit.normal.y > 0.5f;
                         // If the break condition holds at contact, the item bursts there instead
                         // of bouncing.
-                        if (elapsed > timeAliveNeeded && initialVel.y < yVelocityNeeded)
+                        if (elapsed > timeAliveNeeded && velocity.y < yVelocityNeeded)
                         {
                             impactPoint = hit.point;
-                            if (doLog) Plugin.Log.LogInfo($"[CFDebug] 预测破裂(接触): impact={impactPoint:F3} elapsed={elapsed:F3} vel={initialVel:F3} steps={i} hit={DescribeHit(hit)}");
+                            if (doLog) Plugin.Log.LogInfo($"[CFDebug] 预测破裂(接触): impact={impactPoint:F3} elapsed={elapsed:F3} vel={velocity:F3} steps={i} hit={DescribeHit(hit)}");
                             return true;
                         }
 
-                        Vector3 velBefore = initialVel;
+                        Vector3 velBefore = velocity;
                         // Example: item bounciness 0 and surface 0.4 give e = 0.2. With no physics
                         // material, friction defaults to 0.6.
                         float restitution = (GetItemBounciness(item) + GetHitBounciness(hit.collider)) * 0.5f;
                         float friction = (GetItemFriction(item) + GetHitFriction(hit.collider)) * 0.5f;
-                        float normalSpeed = Vector3.Dot(initialVel, hit.normal);
+                        float normalSpeed = Vector3.Dot(velocity, hit.normal);
                         Vector3 normalVel = normalSpeed * hit.normal;
-                        Vector3 tangentialVel = initialVel - normalVel;
+                        Vector3 tangentialVel = velocity - normalVel;
                         float tangentialSpeed = tangentialVel.magnitude;
                         // Friction is skipped when there is no sliding motion, which also avoids
                         // dividing by zero.
@@ -274,16 +273,16 @@ namespace CloudFungusPrediction
 
                         // The normal part is reversed and scaled by restitution, so with e = 0 all
                         // motion into the surface is lost.
-                        initialVel = tangentialVel - restitution * normalVel;
+                        velocity = tangentialVel - restitution * normalVel;
                         // The item is placed radius + 0.02 off the surface, so the next cast does
                         // not start inside it.
                         pos = hit.point + hit.normal * (itemRadius + 0.02f);
                         bounceCount++;
                         if (doLog)
-                            Plugin.Log.LogInfo($"[CFDebug] 预测空中碰撞#{bounceCount}: point={hit.point:F3} normal={hit.normal:F3} e={restitution:F3} mu={friction:F3} radius={itemRadius:F3} velBefore={velBefore:F3} velAfter={initialVel:F3} hit={DescribeHit(hit)}");
+                            Plugin.Log.LogInfo($"[CFDebug] 预测空中碰撞#{bounceCount}: point={hit.point:F3} normal={hit.normal:F3} e={restitution:F3} mu={friction:F3} radius={itemRadius:F3} velBefore={velBefore:F3} velAfter={velocity:F3} hit={DescribeHit(hit)}");
 
                         // On ground, a speed under 0.5 (squared 0.25) counts as coming to rest.
-                        if (landedOnGround && initialVel.sqrMagnitude < 0.25f)
+                        if (landedOnGround && velocity.sqrMagnitude < 0.25f)
                         {
                             impactPoint = pos;
                             if (doLog) Plugin.Log.LogInfo($"[CFDebug] 预测停在地面: impact={impactPoint:F3} elapsed={elapsed:F3} steps={i}");
@@ -301,10 +300,10 @@ namespace CloudFungusPrediction
 
                 // This is checked once per frame after the substeps, and covers bursting in the
                 // air.
-                if (elapsed > timeAliveNeeded && initialVel.y < yVelocityNeeded)
+                if (elapsed > timeAliveNeeded && velocity.y < yVelocityNeeded)
                 {
                     impactPoint = pos;
-                    if (doLog) Plugin.Log.LogInfo($"[CFDebug] 预测破裂: impact={impactPoint:F3} elapsed={elapsed:F3} vel={initialVel:F3} steps={i} bounces={bounceCount}");
+                    if (doLog) Plugin.Log.LogInfo($"[CFDebug] 预测破裂: impact={impactPoint:F3} elapsed={elapsed:F3} vel={velocity:F3} steps={i} bounces={bounceCount}");
                     return true;
                 }
                 if (pos.y < origin.y - 200f)
@@ -314,7 +313,7 @@ namespace CloudFungusPrediction
                 }
             }
 
-            if (doLog) Plugin.Log.LogInfo($"[CFDebug] 预测达到最大步数: pos={pos:F3} elapsed={elapsed:F3} vel={initialVel:F3}");
+            if (doLog) Plugin.Log.LogInfo($"[CFDebug] 预测达到最大步数: pos={pos:F3} elapsed={elapsed:F3} vel={velocity:F3}");
             return false;
         }
 
