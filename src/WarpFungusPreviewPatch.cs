@@ -233,9 +233,9 @@ namespace CloudFungusPrediction
             if (_lookToDirectionMethod != null)
             {
                 object result = _lookToDirectionMethod.Invoke(null, new object[] { look, targetDir });
-                if (result is Vector3)
+                if (result is Vector3 direction)
                 {
-                    return (Vector3)result;
+                    return direction;
                 }
             }
             return targetDir;

@@ -302,7 +302,7 @@ namespace CloudFungusPrediction
                 return false;
             }
 
-            int terrainMask = (int)HelperFunctions.terrainMapMask;
+            int terrainMask = HelperFunctions.terrainMapMask;
             for (int i = 0; i < hits.Count; i++)
             {
                 WarpGhostProbe.Hit hit = hits[i];
